@@ -33,6 +33,7 @@ namespace AdvancedRxCloudBackupApp
                     Console.Read();
                     return;
                 }
+                if (ClsConfig.ConfigList.ContainsKey("FTPIP")) IP = ClsConfig.ConfigList["FTPIP"].ToString();
                 String ZippedFilePath = "";
                 String ConvertedFileToZip = "";
                 String FileName = "";
@@ -52,6 +53,7 @@ namespace AdvancedRxCloudBackupApp
                 if (dtPhar.Rows.Count > 0)
                 {
                     PhraamcyNCPDPName = dtPhar.Rows[0]["Name"].ToString().Trim(); PhraamcyNCPDP = dtPhar.Rows[0]["NCPDP"].ToString().Trim();
+                    PharmacyName = PhraamcyNCPDPName;
                 }
                 if (IP == "")
                 {
@@ -177,6 +179,7 @@ namespace AdvancedRxCloudBackupApp
                                     RapidAndFTPBackupUploaded = UploadFileToFTP(ConvertedFileToZip, FileName + ".rar", FolderPath + "/DBBackup");
                                     if (RapidAndFTPBackupUploaded == true)
                                     {
+                                        SharpGsDemo.DB.GetData("update rx_cloudbackupsetting set IsUploadBackup=1, CloudBackupEnd=getdate()", GARLADORRx_Connection);
                                         SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','DB Backup To Cloud Taken Successfully.')", GARLADORRx_Connection);
                                         SaveHistoryOnServer(PhraamcyNCPDP, PhraamcyNCPDPName, FileName, "", "DBBackup");
                                     }
@@ -269,6 +272,7 @@ namespace AdvancedRxCloudBackupApp
             try
             {
                 string GARLADORRx_Connection = "Data Source=203.0.113.11;Initial Catalog=MySecureAdminDB;user=sa;password=<DB_PASSWORD>;";
+                if (ClsConfig.ConfigList.ContainsKey("HISTORYDBCONFIG")) GARLADORRx_Connection = GARLADOR.ClsGeneral.DecodePassword(ClsConfig.ConfigList["HISTORYDBCONFIG"].ToString());
                 SharpGsDemo.DB.GetData("insert into CloudFtpBackupUpload(PharmacyName,NCPDP,FileName,TotalLength,BackupType,CreatedDate)  values('" + PharmacyName.Replace("'", "") + "','" + NCPDP.Replace("'", "") + "','" + FileName.Replace("'", "") + "','" + TotalLength.Replace("'", "") + "','" + BackupType.Replace("'", "") + "',GETDATE())", GARLADORRx_Connection);
             } catch { }
         }
