@@ -12,7 +12,7 @@ namespace AdvancedRxCloudBackupApp.GARLADORWebRef
     {
         public GARLADORWebService()
         {
-            if (ClsConfig.ConfigList != null && ClsConfig.ConfigList.ContainsKey("WEBSERVICEURL"))
+            if (ClsConfig.ConfigList.ContainsKey("WEBSERVICEURL"))
             {
                 this.Url = ClsConfig.ConfigList["WEBSERVICEURL"].ToString();
             }
