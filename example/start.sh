@@ -18,10 +18,10 @@ echo "signature for Rx 1001" > EsignImage/rx1001.png
 trap 'kill $(jobs -p) 2> /dev/null' EXIT
 sleep 2
 encode() { printf %s "$1" | base64 -w0; }
-printf 'DBCONFIG|#|%s\nHISTORYDBCONFIG|#|%s\nFTPIP|#|127.0.0.1:%s\nWEBSERVICEURL|#|http://127.0.0.1:%s/GARLADORWebService.asmx\n' \
+printf 'DBCONFIG|#|%s\nHISTORYDBCONFIG|#|%s\nFTPIP|#|127.0.0.1:%s\nFTPUSER|#|backupuser\nFTPPASSWORD|#|%s\nWEBSERVICEURL|#|http://127.0.0.1:%s/GARLADORWebService.asmx\n' \
     "$(encode "Data Source=127.0.0.1,$SQL_PORT;Initial Catalog=Pharmacy;User ID=sa;Password=x;")" \
     "$(encode "Data Source=127.0.0.1,$SQL_PORT;Initial Catalog=MySecureAdminDB;User ID=sa;Password=x;")" \
-    "$FTP_PORT" "$SOAP_PORT" > 'C:\AdvancedRx\advrxconfig.txt'
+    "$FTP_PORT" "$(encode '<FTP_PASSWORD>')" "$SOAP_PORT" > 'C:\AdvancedRx\advrxconfig.txt'
 PATH="$root/stubs:$PATH" mono "$root/bin/Release/net48/AdvancedRxCloudBackupApp.exe" < /dev/null
 echo; echo "== On the FTP server:"; find ftproot -type f
 echo "== The web service recorded:"; cat webservice.txt

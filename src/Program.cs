@@ -15,8 +15,8 @@ namespace AdvancedRxCloudBackupApp
     {
         public static String PharmacyName = "";
         public static String IP = "203.0.113.10";
-        public static String UserName = "backupuser";
-        public static String Password = "<FTP_PASSWORD>";
+        public static String UserName = "";
+        public static String Password = "";
         public static string GARLADORRx_Connection = "";
         public static DataTable dtEmailSetting;
         /// <summary>
@@ -34,6 +34,8 @@ namespace AdvancedRxCloudBackupApp
                     return;
                 }
                 if (ClsConfig.ConfigList.ContainsKey("FTPIP")) IP = ClsConfig.ConfigList["FTPIP"].ToString();
+                if (ClsConfig.ConfigList.ContainsKey("FTPUSER")) UserName = ClsConfig.ConfigList["FTPUSER"].ToString();
+                if (ClsConfig.ConfigList.ContainsKey("FTPPASSWORD")) Password = GARLADOR.ClsGeneral.DecodePassword(ClsConfig.ConfigList["FTPPASSWORD"].ToString());
                 String ZippedFilePath = "";
                 String ConvertedFileToZip = "";
                 String FileName = "";
@@ -271,7 +273,7 @@ namespace AdvancedRxCloudBackupApp
         {
             try
             {
-                string GARLADORRx_Connection = "Data Source=203.0.113.11;Initial Catalog=MySecureAdminDB;user=sa;password=<DB_PASSWORD>;";
+                string GARLADORRx_Connection = "";
                 if (ClsConfig.ConfigList.ContainsKey("HISTORYDBCONFIG")) GARLADORRx_Connection = GARLADOR.ClsGeneral.DecodePassword(ClsConfig.ConfigList["HISTORYDBCONFIG"].ToString());
                 SharpGsDemo.DB.GetData("insert into CloudFtpBackupUpload(PharmacyName,NCPDP,FileName,TotalLength,BackupType,CreatedDate)  values('" + PharmacyName.Replace("'", "") + "','" + NCPDP.Replace("'", "") + "','" + FileName.Replace("'", "") + "','" + TotalLength.Replace("'", "") + "','" + BackupType.Replace("'", "") + "',GETDATE())", GARLADORRx_Connection);
             } catch { }

@@ -49,7 +49,7 @@ class Pharmacy:
         root = self.dir / "ftproot"
         (root / "ftp" / "PharmacyBackup").mkdir(parents=True)
         self.ftp_port = self.start("-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "{port}", "-w",
-                                   "-d", root, "-u", "backupuser", "-P", "<FTP_PASSWORD>")
+                                   "-d", root, "-u", "pharmacy", "-P", "ftp secret")
         return root / "ftp" / "PharmacyBackup" / "1234567"
 
     def soap(self):
@@ -72,8 +72,8 @@ class Pharmacy:
 
     def run(self, config=None):
         if config is None:
-            config = "DBCONFIG|#|%s\nHISTORYDBCONFIG|#|%s\nFTPIP|#|127.0.0.1:%d\nWEBSERVICEURL|#|http://127.0.0.1:%d/GARLADORWebService.asmx\n" % (
-                self.connection("Pharmacy"), self.connection("MySecureAdminDB"), self.ftp_port, self.soap_port)
+            config = "DBCONFIG|#|%s\nHISTORYDBCONFIG|#|%s\nFTPIP|#|127.0.0.1:%d\nFTPUSER|#|pharmacy\nFTPPASSWORD|#|%s\nWEBSERVICEURL|#|http://127.0.0.1:%d/GARLADORWebService.asmx\n" % (
+                self.connection("Pharmacy"), self.connection("MySecureAdminDB"), self.ftp_port, encode("ftp secret"), self.soap_port)
         if config != "":
             (self.dir / CONFIG).write_text(config)
         env = dict(os.environ, PATH="%s:%s" % (ROOT / "stubs", os.environ["PATH"]))
