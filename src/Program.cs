@@ -292,6 +292,7 @@ namespace AdvancedRxCloudBackupApp
                 {
                     FtpWebRequest f = (FtpWebRequest)WebRequest.Create(FtpDirectory);
                     f.Credentials = new NetworkCredential(UserName, Password);
+                    f.EnableSsl = true;
                     if (iscreate)
                     {
                         f.Method = WebRequestMethods.Ftp.MakeDirectory;
@@ -316,11 +317,18 @@ namespace AdvancedRxCloudBackupApp
             try
             {
                 // This setting is process-wide, so it applies to every later web request in this
-                // run.
+                // run, the FTP requests over TLS among them.
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                var webClient = new WebClient();
-                webClient.Credentials = new System.Net.NetworkCredential(UserName, Password);
-                webClient.UploadFile(RemoteDirPath + "/" + FileName, FilePath);
+                FtpWebRequest request = (FtpWebRequest)WebRequest.Create(RemoteDirPath + "/" + FileName);
+                request.Credentials = new System.Net.NetworkCredential(UserName, Password);
+                request.Method = WebRequestMethods.Ftp.UploadFile;
+                request.EnableSsl = true;
+                using (Stream upload = request.GetRequestStream())
+                using (FileStream file = File.OpenRead(FilePath))
+                {
+                    file.CopyTo(upload);
+                }
+                request.GetResponse().Close();
                 ret = true;
             }
             catch (Exception ex)

@@ -22,6 +22,7 @@ def encode(text):
 class Pharmacy:
     def __init__(self, folder):
         self.dir, self.processes = folder, []
+        self.env = dict(os.environ, PATH="%s:%s" % (ROOT / "stubs", os.environ["PATH"]), XDG_CONFIG_HOME=str(folder / "config"))
         self.sql_port = self.start(ROOT / "stubs" / "sqlserver.py", "{port}", folder / "data",
                                    "Pharmacy", ROOT / "src" / "Schema.sql")
         self.ftp_port = self.soap_port = free_port()  # closed until a test starts them
@@ -36,7 +37,7 @@ class Pharmacy:
         port = free_port()
         with open(self.dir / ("%d.log" % port), "w") as log:
             self.processes.append(subprocess.Popen([sys.executable, "-u"] + [str(c).format(port=port) for c in command],
-                                                   cwd=self.dir, stdout=log, stderr=subprocess.STDOUT))
+                                                   cwd=self.dir, env=self.env, stdout=log, stderr=subprocess.STDOUT))
         for _ in range(100):
             try:
                 socket.create_connection(("127.0.0.1", port), 0.1).close()
@@ -48,8 +49,7 @@ class Pharmacy:
     def ftp(self):
         root = self.dir / "ftproot"
         (root / "ftp" / "PharmacyBackup").mkdir(parents=True)
-        self.ftp_port = self.start("-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "{port}", "-w",
-                                   "-d", root, "-u", "pharmacy", "-P", "ftp secret")
+        self.ftp_port = self.start(ROOT / "stubs" / "ftps.py", "{port}", root, "pharmacy", "ftp secret")
         return root / "ftp" / "PharmacyBackup" / "1234567"
 
     def soap(self):
@@ -76,8 +76,7 @@ class Pharmacy:
                 self.connection("Pharmacy"), self.connection("MySecureAdminDB"), self.ftp_port, encode("ftp secret"), self.soap_port)
         if config != "":
             (self.dir / CONFIG).write_text(config)
-        env = dict(os.environ, PATH="%s:%s" % (ROOT / "stubs", os.environ["PATH"]))
-        return subprocess.run(["mono", EXE], cwd=self.dir, env=env, stdin=subprocess.DEVNULL, capture_output=True,
+        return subprocess.run(["mono", EXE], cwd=self.dir, env=self.env, stdin=subprocess.DEVNULL, capture_output=True,
                               text=True, timeout=120).stdout
 
     def errors(self):
