@@ -615,6 +615,8 @@ namespace AdvancedRxCloudBackupApp
                     int scanrxTotal = 0; int esignTotal = 0;
                     try
                     {
+                        // Success is logged only when every upload of this folder succeeded.
+                        Boolean Uploaded = true;
                         DateTime ScanRxBackupWriteTime = System.IO.File.GetLastWriteTime(ScanRxImageFolder);
                         DirectoryInfo d = new DirectoryInfo(@dtFolder.Rows[0]["ScanRxPath"].ToString().Trim());
                         // The cutoff is the calendar date of the daily copy folder's own last
@@ -632,7 +634,7 @@ namespace AdvancedRxCloudBackupApp
                                     file.CopyTo(Path.Combine(ScanRxImageFolder, file.Name));
                                     if (IsUploadToFTP == true)
                                     {
-                                        UploadFileToFTP(Path.Combine(ScanRxImageFolder, file.Name), file.Name, FolderPath + "/ImageBackup/ScanRx");
+                                        if (!UploadFileToFTP(Path.Combine(ScanRxImageFolder, file.Name), file.Name, FolderPath + "/ImageBackup/ScanRx")) Uploaded = false;
                                     }
                                 }
                             }
@@ -641,11 +643,12 @@ namespace AdvancedRxCloudBackupApp
                         try {
                             scanrxTotal= d.GetFiles().Length;
                         } catch { }
-                        SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','Backup of ScanRx Image To Cloud Taken Successfully.')", GARLADORRx_Connection);
+                        if (Uploaded) SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','Backup of ScanRx Image To Cloud Taken Successfully.')", GARLADORRx_Connection);
                     }
                     catch { }
                     try
                     {
+                        Boolean Uploaded = true;
                         DateTime EsignImageBackupWriteTime = System.IO.File.GetLastWriteTime(EsignImageFolder);
                         DirectoryInfo d = new DirectoryInfo(@dtFolder.Rows[0]["EsignImagePath"].ToString().Trim());
                         var SchedualFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= EsignImageBackupWriteTime.Date);
@@ -658,7 +661,7 @@ namespace AdvancedRxCloudBackupApp
                                     file.CopyTo(Path.Combine(EsignImageFolder, file.Name));
                                     if (IsUploadToFTP == true)
                                     {
-                                        UploadFileToFTP(Path.Combine(EsignImageFolder, file.Name), file.Name, FolderPath + "/ImageBackup/EsignImage");
+                                        if (!UploadFileToFTP(Path.Combine(EsignImageFolder, file.Name), file.Name, FolderPath + "/ImageBackup/EsignImage")) Uploaded = false;
                                     }
                                 }
                             }
@@ -669,7 +672,7 @@ namespace AdvancedRxCloudBackupApp
                             esignTotal = d.GetFiles().Length;
                         }
                         catch { }
-                        SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','Backup of Esign Image To Cloud Taken Successfully.')", GARLADORRx_Connection);
+                        if (Uploaded) SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','Backup of Esign Image To Cloud Taken Successfully.')", GARLADORRx_Connection);
                     }
                     catch { }
                     // The totals count every file in the source folders, not only the files

@@ -89,12 +89,16 @@ def test_upload_takes_a_recorded_zip_as_it_is_and_no_missing_file(pharmacy, name
         assert "File not exist" in out and os.listdir(folder / "DBBackup") == []
 
 
-def test_failed_upload_is_logged_and_not_reported(pharmacy):
+def test_failed_uploads_are_logged_and_not_reported(pharmacy):
     soap = pharmacy.soap()
+    pharmacy.db().execute("update rx_cloudbackupsetting set RxImageBackupToFTP='1'")
+    for name in ("scan/today.jpg", "esign/sign.png"):
+        os.makedirs(pharmacy.dir / os.path.dirname(name), exist_ok=True)
+        (pharmacy.dir / name).write_text(name)
     pharmacy.run()
     assert "| FTP Upload | Unable to connect to the remote server" in pharmacy.errors()
-    assert not soap.exists() and history(pharmacy) == []
-    assert "DB Backup To Cloud Taken Successfully." not in activity(pharmacy)
+    assert not soap.exists() and "DBBackup" not in [row[4] for row in history(pharmacy)]
+    assert activity(pharmacy) == ["Local DB Backup Taken successfully."]
 
 
 def test_image_backup_uploads_todays_images(pharmacy):
