@@ -224,16 +224,6 @@ namespace AdvancedRxCloudBackupApp
                 Console.WriteLine("\n------------------------------------------------------------------------------");
                 Console.WriteLine("\nCloud Backup End at Date Time - " + DateTime.Now + "....Please Do not Close Window");
                 Console.WriteLine("\n------------------------------------------------------------------------------");
-                // A value of "1" in SystemRestart makes Windows restart the machine with "shutdown
-                // -r" once the backup finishes.
-                if (dtEmailSetting.Rows.Count > 0)
-                {
-                    if (dtEmailSetting.Rows[0]["SystemRestart"].ToString().Trim() == "1")
-                    {
-                        Console.WriteLine("\n-------------------shutdown with the reason for shutdown to display--------------------------------");
-                        Process.Start("ShutDown", "-r");
-                    }
-                }
             }
             catch (Exception ec)
             {
@@ -242,6 +232,8 @@ namespace AdvancedRxCloudBackupApp
             }
             finally
             {
+                // A value of "1" in SystemRestart makes Windows restart the machine with "shutdown
+                // -r" once the backup finishes, once, whether it ended normally or not.
                 if (dtEmailSetting != null && dtEmailSetting.Rows.Count > 0)
                 {
                     if (dtEmailSetting.Rows[0]["SystemRestart"].ToString().Trim() == "1")
@@ -301,6 +293,7 @@ namespace AdvancedRxCloudBackupApp
                         f.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
                     }
                     FtpWebResponse response = (FtpWebResponse)f.GetResponse();
+                    response.Close();
                 }
                 catch (WebException)
                 {
@@ -874,7 +867,7 @@ namespace AdvancedRxCloudBackupApp
             // false, through the count check at the end.
             if (!System.IO.File.Exists(File)) return false;
 
-            System.IO.FileStream fs;
+            System.IO.FileStream fs = null;
             System.IO.StreamReader oInput;
             string sInputLine = "";
 
@@ -905,10 +898,10 @@ namespace AdvancedRxCloudBackupApp
                         }
                     }
                 }
-                fs.Close();
             }
             finally
             {
+                if (fs != null) fs.Close();
                 fs = null;
                 oInput = null;
             }
