@@ -192,7 +192,8 @@ namespace AdvancedRxCloudBackupApp
                     catch
                     { }
                 }
-                // Image upload runs even when the database upload was skipped or failed.
+                // Image upload runs even when the database upload was switched off or failed; an
+                // empty BackupFileName or a missing backup file ends the run above, before it.
                 if (dt.Rows[0]["RxImageBackupToFTP"].ToString().Trim() == "1")
                 {
                     AdvancedRxImageBackupToFTP(true, PhraamcyNCPDP);
@@ -233,7 +234,7 @@ namespace AdvancedRxCloudBackupApp
             finally
             {
                 // A value of "1" in SystemRestart makes Windows restart the machine with "shutdown
-                // -r" once the backup finishes, once, whether it ended normally or not.
+                // -r" once the run ends, normally or on an error.
                 if (dtEmailSetting != null && dtEmailSetting.Rows.Count > 0)
                 {
                     if (dtEmailSetting.Rows[0]["SystemRestart"].ToString().Trim() == "1")
