@@ -15,6 +15,12 @@ def history(pharmacy):
                          "MySecureAdminDB")
 
 
+def write_images(pharmacy, *names):
+    for name in names:
+        os.makedirs(pharmacy.dir / os.path.dirname(name), exist_ok=True)
+        (pharmacy.dir / name).write_text(name)
+
+
 def test_missing_config_stops_with_its_message(pharmacy):
     out = pharmacy.run(config="")
     assert "Missing config file : c:\\advancedrx\\advrxconfig.txt" in out
@@ -92,21 +98,18 @@ def test_upload_takes_a_recorded_zip_as_it_is_and_no_missing_file(pharmacy, name
 def test_failed_uploads_are_logged_and_not_reported(pharmacy):
     soap = pharmacy.soap()
     pharmacy.db().execute("update rx_cloudbackupsetting set RxImageBackupToFTP='1'")
-    for name in ("scan/today.jpg", "esign/sign.png"):
-        os.makedirs(pharmacy.dir / os.path.dirname(name), exist_ok=True)
-        (pharmacy.dir / name).write_text(name)
+    write_images(pharmacy, "scan/today.jpg", "esign/sign.png")
     pharmacy.run()
     assert "| FTP Upload | Unable to connect to the remote server" in pharmacy.errors()
-    assert not soap.exists() and "DBBackup" not in [row[4] for row in history(pharmacy)]
+    assert not soap.exists() and history(pharmacy) == [
+        ("Main St Pharmacy", "1234567", "Total Scan : 1  Total Esign : 1", "2", "ImageBackup")]
     assert activity(pharmacy) == ["Local DB Backup Taken successfully."]
 
 
 def test_image_backup_uploads_todays_images(pharmacy):
     folder = pharmacy.ftp()
     pharmacy.db().execute("update rx_cloudbackupsetting set DBBackupToFTP='0',RxImageBackupToFTP='1'")
-    for name in ("scan/today.jpg", "scan/old.jpg", "esign/sign.png"):
-        os.makedirs(pharmacy.dir / os.path.dirname(name), exist_ok=True)
-        (pharmacy.dir / name).write_text(name)
+    write_images(pharmacy, "scan/today.jpg", "scan/old.jpg", "esign/sign.png")
     os.utime(pharmacy.dir / "scan/old.jpg", (time.time() - 3 * 86400,) * 2)
     pharmacy.run()
     assert os.listdir(folder / "ImageBackup/ScanRx") == ["today.jpg"]
