@@ -41,8 +41,8 @@ namespace AdvancedRxCloudBackupApp
                 String FileName = "";
                 Boolean WebDBBackupFileUploadedToServer = true;
                 Boolean RapidAndFTPBackupUploaded = false;
-                String PhraamcyNCPDPName = "";
-                string PhraamcyNCPDP = "";
+                String PharmacyNCPDPName = "";
+                string PharmacyNCPDP = "";
 
 
                 // The connection string is stored encoded under the DBCONFIG key and is decoded
@@ -54,8 +54,8 @@ namespace AdvancedRxCloudBackupApp
                 DataTable dtPhar = SharpGsDemo.DB.GetData("select * from rx_pharmacy", GARLADORRx_Connection);
                 if (dtPhar.Rows.Count > 0)
                 {
-                    PhraamcyNCPDPName = dtPhar.Rows[0]["Name"].ToString().Trim(); PhraamcyNCPDP = dtPhar.Rows[0]["NCPDP"].ToString().Trim();
-                    PharmacyName = PhraamcyNCPDPName;
+                    PharmacyNCPDPName = dtPhar.Rows[0]["Name"].ToString().Trim(); PharmacyNCPDP = dtPhar.Rows[0]["NCPDP"].ToString().Trim();
+                    PharmacyName = PharmacyNCPDPName;
                 }
                 if (IP == "")
                 {
@@ -72,9 +72,9 @@ namespace AdvancedRxCloudBackupApp
                 DataTable dt;
 
                 // The folder tree is keyed by NCPDP, so without an NCPDP no folders are created.
-                if (PhraamcyNCPDP != "")
+                if (PharmacyNCPDP != "")
                 {
-                    String FolderPath = "ftp://" + IP + "/ftp/PharmacyBackup/" + PhraamcyNCPDP;
+                    String FolderPath = "ftp://" + IP + "/ftp/PharmacyBackup/" + PharmacyNCPDP;
                     try
                     {
                         // Each subfolder is attempted only when the MKD on its parent returned
@@ -160,9 +160,9 @@ namespace AdvancedRxCloudBackupApp
                                 {
                                     return;
                                 }
-                                if (PhraamcyNCPDP != "")
+                                if (PharmacyNCPDP != "")
                                 {
-                                    String FolderPath = "ftp://" + IP + "/ftp/PharmacyBackup/" + PhraamcyNCPDP;
+                                    String FolderPath = "ftp://" + IP + "/ftp/PharmacyBackup/" + PharmacyNCPDP;
                                     try
                                     {
                                         if (FtpDirectoryExist(FolderPath, true) == true)
@@ -183,7 +183,7 @@ namespace AdvancedRxCloudBackupApp
                                     {
                                         SharpGsDemo.DB.GetData("update rx_cloudbackupsetting set IsUploadBackup=1, CloudBackupEnd=getdate()", GARLADORRx_Connection);
                                         SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','DB Backup To Cloud Taken Successfully.')", GARLADORRx_Connection);
-                                        SaveHistoryOnServer(PhraamcyNCPDP, PhraamcyNCPDPName, FileName, "", "DBBackup");
+                                        SaveHistoryOnServer(PharmacyNCPDP, PharmacyNCPDPName, FileName, "", "DBBackup");
                                     }
                                 }
                             }
@@ -196,7 +196,7 @@ namespace AdvancedRxCloudBackupApp
                 // empty BackupFileName or a missing backup file ends the run above, before it.
                 if (dt.Rows[0]["RxImageBackupToFTP"].ToString().Trim() == "1")
                 {
-                    AdvancedRxImageBackupToFTP(true, PhraamcyNCPDP);
+                    AdvancedRxImageBackupToFTP(true, PharmacyNCPDP);
                 }
                 // The web service report and the mail depend only on the database upload having
                 // succeeded.
@@ -207,7 +207,7 @@ namespace AdvancedRxCloudBackupApp
                         AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService GARLADOR = new AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService();
                         // -1 means the web service call has no timeout and waits until it returns.
                         GARLADOR.Timeout = -1;
-                        GARLADOR.ApplicationBackupEntry(PhraamcyNCPDPName, "AdvancedRx", "Cloud Backup", "AdvancedRx Cloud Backup App", "success");
+                        GARLADOR.ApplicationBackupEntry(PharmacyNCPDPName, "AdvancedRx", "Cloud Backup", "AdvancedRx Cloud Backup App", "success");
 
 
                     }
@@ -216,7 +216,7 @@ namespace AdvancedRxCloudBackupApp
                     {
                         if (dtEmailSetting.Rows.Count > 0)
                         {
-                            SendMailAfterBackup(GARLADORRx_Connection, PhraamcyNCPDPName, dtEmailSetting);
+                            SendMailAfterBackup(GARLADORRx_Connection, PharmacyNCPDPName, dtEmailSetting);
                         }
                     }
                     catch { }
@@ -616,8 +616,8 @@ namespace AdvancedRxCloudBackupApp
                         // The cutoff is the calendar date of the daily copy folder's own last
                         // write time, so only source images written on or after that date are
                         // copied and uploaded.
-                        var SchedualFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= ScanRxBackupWriteTime.Date);
-                        foreach (var file in SchedualFiles)
+                        var ScheduledFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= ScanRxBackupWriteTime.Date);
+                        foreach (var file in ScheduledFiles)
                         {
                             try
                             {
@@ -645,8 +645,8 @@ namespace AdvancedRxCloudBackupApp
                         Boolean Uploaded = true;
                         DateTime EsignImageBackupWriteTime = System.IO.File.GetLastWriteTime(EsignImageFolder);
                         DirectoryInfo d = new DirectoryInfo(@dtFolder.Rows[0]["EsignImagePath"].ToString().Trim());
-                        var SchedualFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= EsignImageBackupWriteTime.Date);
-                        foreach (var file in SchedualFiles)
+                        var ScheduledFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= EsignImageBackupWriteTime.Date);
+                        foreach (var file in ScheduledFiles)
                         {
                             try
                             {
