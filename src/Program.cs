@@ -36,11 +36,11 @@ namespace AdvancedRxCloudBackupApp
                 if (ClsConfig.ConfigList.ContainsKey("FTPIP")) IP = ClsConfig.ConfigList["FTPIP"].ToString();
                 if (ClsConfig.ConfigList.ContainsKey("FTPUSER")) UserName = ClsConfig.ConfigList["FTPUSER"].ToString();
                 if (ClsConfig.ConfigList.ContainsKey("FTPPASSWORD")) Password = GARLADOR.ClsGeneral.DecodePassword(ClsConfig.ConfigList["FTPPASSWORD"].ToString());
-                String ZippedFilePath = "";
+                String BackupFilePath = "";
                 String ConvertedFileToZip = "";
                 String FileName = "";
                 Boolean WebDBBackupFileUploadedToServer = true;
-                Boolean RapidAndFTPBackupUploaded = false;
+                Boolean DBBackupUploaded = false;
                 String PharmacyNCPDPName = "";
                 string PharmacyNCPDP = "";
 
@@ -111,16 +111,16 @@ namespace AdvancedRxCloudBackupApp
                         }
                         // DBBackupPath is tried first. If no file exists there, the
                         // DataBaseBackupPath from RX_PhrmRxProsessing is used.
-                        ZippedFilePath = dt.Rows[0]["DBBackupPath"].ToString().Trim() + "\\" + FileName;
-                        if (File.Exists(ZippedFilePath) == false)
+                        BackupFilePath = dt.Rows[0]["DBBackupPath"].ToString().Trim() + "\\" + FileName;
+                        if (File.Exists(BackupFilePath) == false)
                         {
-                            ZippedFilePath = dtpath.Rows[0]["DataBaseBackupPath"].ToString().Trim() + "\\" + FileName;
+                            BackupFilePath = dtpath.Rows[0]["DataBaseBackupPath"].ToString().Trim() + "\\" + FileName;
                         }
-                        if (ZippedFilePath == "")
+                        if (BackupFilePath == "")
                         {
                             return;
                         }
-                        else if (File.Exists(ZippedFilePath) == false)
+                        else if (File.Exists(BackupFilePath) == false)
                         {
                             Console.WriteLine("File not exist ");
                             return;
@@ -129,17 +129,17 @@ namespace AdvancedRxCloudBackupApp
                         // Only the last four characters are checked. For example, "C:\B\db.bak"
                         // ends in ".bak" and is sent to WinRAR, while "C:\B\db.zip" is uploaded as
                         // it is.
-                        if (ZippedFilePath.Length > 4 && (ZippedFilePath.ToLower().Substring(ZippedFilePath.Length - 4).Contains(".rar") || ZippedFilePath.ToLower().Substring(ZippedFilePath.Length - 4).Contains(".zip")))
+                        if (BackupFilePath.Length > 4 && (BackupFilePath.ToLower().Substring(BackupFilePath.Length - 4).Contains(".rar") || BackupFilePath.ToLower().Substring(BackupFilePath.Length - 4).Contains(".zip")))
                         {
                             Iswinrar = false;
                         }
                         if (Iswinrar == true)
                         {
-                            ConvertedFileToZip = ConvertFileToZip(ZippedFilePath.Trim(), "1");
+                            ConvertedFileToZip = ConvertFileToZip(BackupFilePath.Trim(), "1");
                         }
                         else
                         {
-                            ConvertedFileToZip = ZippedFilePath;
+                            ConvertedFileToZip = BackupFilePath;
                         }
                         if (ConvertedFileToZip != "")
                         {
@@ -178,8 +178,8 @@ namespace AdvancedRxCloudBackupApp
                                     catch { }
                                     // The remote name is always the configured BackupFileName with
                                     // ".rar" added, whatever the local file's extension is.
-                                    RapidAndFTPBackupUploaded = UploadFileToFTP(ConvertedFileToZip, FileName + ".rar", FolderPath + "/DBBackup");
-                                    if (RapidAndFTPBackupUploaded == true)
+                                    DBBackupUploaded = UploadFileToFTP(ConvertedFileToZip, FileName + ".rar", FolderPath + "/DBBackup");
+                                    if (DBBackupUploaded == true)
                                     {
                                         SharpGsDemo.DB.GetData("update rx_cloudbackupsetting set IsUploadBackup=1, CloudBackupEnd=getdate()", GARLADORRx_Connection);
                                         SharpGsDemo.DB.GetData("insert into Rx_DailyActivityLog(LogType,Description) values('Cloud Backup','DB Backup To Cloud Taken Successfully.')", GARLADORRx_Connection);
@@ -200,14 +200,14 @@ namespace AdvancedRxCloudBackupApp
                 }
                 // The web service report and the mail depend only on the database upload having
                 // succeeded.
-                if (RapidAndFTPBackupUploaded == true)
+                if (DBBackupUploaded == true)
                 {
                     try
                     {
-                        AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService GARLADOR = new AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService();
+                        AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService WebService = new AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService();
                         // -1 means the web service call has no timeout and waits until it returns.
-                        GARLADOR.Timeout = -1;
-                        GARLADOR.ApplicationBackupEntry(PharmacyNCPDPName, "AdvancedRx", "Cloud Backup", "AdvancedRx Cloud Backup App", "success");
+                        WebService.Timeout = -1;
+                        WebService.ApplicationBackupEntry(PharmacyNCPDPName, "AdvancedRx", "Cloud Backup", "AdvancedRx Cloud Backup App", "success");
 
 
                     }
@@ -339,41 +339,41 @@ namespace AdvancedRxCloudBackupApp
             {
                 Console.WriteLine("\r\nDB Backup Start at Date Time - " + DateTime.Now + "....Please Do not Close Window");
                 Console.WriteLine("\n------------------------------------------------------------------------------");
-                String sReturn = "";
+                String DataBaseBackupPath = "";
                 DataTable dt = SharpGsDemo.DB.GetData("Select top 1 * from  RX_PhrmRxProsessing", GARLADORRx_Connection);
                 if (dt.Rows.Count > 0)
                 {
-                    sReturn = dt.Rows[0]["DataBaseBackupPath"] == DBNull.Value ? "" : dt.Rows[0]["DataBaseBackupPath"].ToString();
+                    DataBaseBackupPath = dt.Rows[0]["DataBaseBackupPath"] == DBNull.Value ? "" : dt.Rows[0]["DataBaseBackupPath"].ToString();
                 }
                 try
                 {
                     // If the configured path is empty or cannot be created, backups go to the
                     // fixed default folder instead.
-                    if (!Directory.Exists(sReturn))
+                    if (!Directory.Exists(DataBaseBackupPath))
                     {
                         try
                         {
-                            Directory.CreateDirectory(sReturn);
+                            Directory.CreateDirectory(DataBaseBackupPath);
                         }
                         catch (Exception)
                         {
-                            sReturn = @"C:\AdvancedRx\AdvancedRxDefaultBackup";
-                            if (!Directory.Exists(sReturn))
+                            DataBaseBackupPath = @"C:\AdvancedRx\AdvancedRxDefaultBackup";
+                            if (!Directory.Exists(DataBaseBackupPath))
                             {
-                                Directory.CreateDirectory(sReturn);
+                                Directory.CreateDirectory(DataBaseBackupPath);
                             }
                         }
                     }
                 }
                 catch (Exception)
                 {
-                    sReturn = @"C:\AdvancedRx\AdvancedRxDefaultBackup";
-                    if (!Directory.Exists(sReturn))
+                    DataBaseBackupPath = @"C:\AdvancedRx\AdvancedRxDefaultBackup";
+                    if (!Directory.Exists(DataBaseBackupPath))
                     {
-                        Directory.CreateDirectory(sReturn);
+                        Directory.CreateDirectory(DataBaseBackupPath);
                     }
                 }
-                String BackupFile = "", sLoc = "";
+                String BackupFolder = "", BackupFileName = "";
                 try
                 {
                     DataTable dt1 = null;
@@ -384,24 +384,24 @@ namespace AdvancedRxCloudBackupApp
                     {
                         if (dt1.Rows[0]["Iscopy"].ToString() == "1")
                         {
-                            BackupFile = dt1.Rows[0][0].ToString();
-                            sLoc = dt1.Rows[0][1].ToString();
-                            if (File.Exists(BackupFile + "\\" + sLoc))
+                            BackupFolder = dt1.Rows[0][0].ToString();
+                            BackupFileName = dt1.Rows[0][1].ToString();
+                            if (File.Exists(BackupFolder + "\\" + BackupFileName))
                             {
                                 // File.Copy does not overwrite. If the name already exists in
-                                // sReturn, it throws to the outer catch, and both the pruning and
-                                // the activity log entry are skipped.
-                                File.Copy(BackupFile + "\\" + sLoc, sReturn + "\\" + sLoc);
+                                // DataBaseBackupPath, it throws to the outer catch, and both the
+                                // pruning and the activity log entry are skipped.
+                                File.Copy(BackupFolder + "\\" + BackupFileName, DataBaseBackupPath + "\\" + BackupFileName);
                                 // Records the copied file and its folder so the FTP step in Main
                                 // picks them up as BackupFileName and DBBackupPath.
-                                SharpGsDemo.DB.GetData("update rx_cloudbackupsetting set IsUploadBackup=0, BackupFileName='" + sLoc.Replace("'", "''") + "', DBBackupPath ='" + sReturn.Replace("'", "''") + "'", GARLADORRx_Connection);
+                                SharpGsDemo.DB.GetData("update rx_cloudbackupsetting set IsUploadBackup=0, BackupFileName='" + BackupFileName.Replace("'", "''") + "', DBBackupPath ='" + DataBaseBackupPath.Replace("'", "''") + "'", GARLADORRx_Connection);
                             }
                         }
                         try
                         {
-                            if (Directory.Exists(sReturn))
+                            if (Directory.Exists(DataBaseBackupPath))
                             {
-                                DirectoryInfo directory = new System.IO.DirectoryInfo(sReturn);
+                                DirectoryInfo directory = new System.IO.DirectoryInfo(DataBaseBackupPath);
                                 System.IO.FileInfo[] filesG = directory.GetFiles();
                                 // Pruning runs only when the folder holds more than 20 files. It
                                 // then deletes every file older than 20 days, which can leave
@@ -447,10 +447,10 @@ namespace AdvancedRxCloudBackupApp
             String ZipName = "";
             try
             {
-                String filowithoutextention = System.IO.Path.GetExtension(sFileToZip);
-                if (filowithoutextention == "rar" || filowithoutextention == "zip")
+                String Extension = System.IO.Path.GetExtension(sFileToZip);
+                if (Extension == "rar" || Extension == "zip")
                     return sFileToZip;
-                if (filowithoutextention == "")
+                if (Extension == "")
                 {
                     ZipName = sFileToZip + "_" + (new Random().Next()) + "_CloudBackUp.rar";
                 }
@@ -459,7 +459,7 @@ namespace AdvancedRxCloudBackupApp
                     // The archive name is the source path without its extension, plus a random
                     // number and a suffix. For example, "C:\B\db.bak" becomes
                     // "C:\B\db_12345_CloudBackUp.rar".
-                    ZipName = sFileToZip.Replace(filowithoutextention, "") + "_" + (new Random().Next()) + "_CloudBackUp.rar";
+                    ZipName = sFileToZip.Replace(Extension, "") + "_" + (new Random().Next()) + "_CloudBackUp.rar";
                 }
                 ProcessStartInfo processStartInfo = new ProcessStartInfo("WinRAR.exe");
                 processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -497,7 +497,7 @@ namespace AdvancedRxCloudBackupApp
             }
         }
 
-        private static void SendMailAfterBackup(String GARLADORRx_Connection, String Bucket, DataTable dtEmailSetting)
+        private static void SendMailAfterBackup(String GARLADORRx_Connection, String PharmacyName, DataTable dtEmailSetting)
         {
             try
             {
@@ -513,10 +513,10 @@ namespace AdvancedRxCloudBackupApp
                             if (dtEmailSetting.Rows[0]["ToEmail"].ToString().Trim() != "" && dtEmailSetting.Rows[0]["EmailFrom"].ToString().Trim() != "" && dtEmailSetting.Rows[0]["EmailFromPwd"].ToString().Trim() != "" && dtEmailSetting.Rows[0]["EmailFromPwd"].ToString() != "")
                             {
 
-                                String tbl = "BackUp of " + Bucket + " <br/> \r\n\r\n Started At " + dtfile.Rows[0]["CloudBackupStart"].ToString().Trim() + " <br/> \r\n\r\n and Ended at " + dtfile.Rows[0]["CloudBackupEnd"].ToString() + " has been Uploaded..!!";
+                                String tbl = "BackUp of " + PharmacyName + " <br/> \r\n\r\n Started At " + dtfile.Rows[0]["CloudBackupStart"].ToString().Trim() + " <br/> \r\n\r\n and Ended at " + dtfile.Rows[0]["CloudBackupEnd"].ToString() + " has been Uploaded..!!";
                                 try
                                 {
-                                    if (GARLADOR.ClsGeneral.SendMyMail(dtEmailSetting.Rows[0]["ToEmail"].ToString().Trim(), dtEmailSetting.Rows[0]["EmailFrom"].ToString().Trim(), "BackUp of " + Bucket + " At " + dtfile.Rows[0]["CloudBackupEnd"].ToString() + " has been Uploaded..!!", "", "", tbl, true, GARLADOR.ClsGeneral.DecodePassword(dtEmailSetting.Rows[0]["EmailFromPwd"].ToString().Trim()), dtEmailSetting.Rows[0]["SMTPServer"].ToString(), dtEmailSetting.Rows[0]["SMTPPort"].ToString(), "false"))
+                                    if (GARLADOR.ClsGeneral.SendMyMail(dtEmailSetting.Rows[0]["ToEmail"].ToString().Trim(), dtEmailSetting.Rows[0]["EmailFrom"].ToString().Trim(), "BackUp of " + PharmacyName + " At " + dtfile.Rows[0]["CloudBackupEnd"].ToString() + " has been Uploaded..!!", "", "", tbl, true, GARLADOR.ClsGeneral.DecodePassword(dtEmailSetting.Rows[0]["EmailFromPwd"].ToString().Trim()), dtEmailSetting.Rows[0]["SMTPServer"].ToString(), dtEmailSetting.Rows[0]["SMTPPort"].ToString(), "false"))
                                     {
                                         Console.WriteLine("\n------------------------Mail Sent Successfully..!!");
                                     }
