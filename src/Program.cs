@@ -204,7 +204,7 @@ namespace AdvancedRxCloudBackupApp
                 {
                     try
                     {
-                        AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService WebService = new AdvancedRxCloudBackupApp.GARLADORWebRef.GARLADORWebService();
+                        GARLADORWebRef.GARLADORWebService WebService = new GARLADORWebRef.GARLADORWebService();
                         // -1 means the web service call has no timeout and waits until it returns.
                         WebService.Timeout = -1;
                         WebService.ApplicationBackupEntry(PharmacyNCPDPName, "AdvancedRx", "Cloud Backup", "AdvancedRx Cloud Backup App", "success");
@@ -376,10 +376,9 @@ namespace AdvancedRxCloudBackupApp
                 String BackupFolder = "", BackupFileName = "";
                 try
                 {
-                    DataTable dt1 = null;
                     // The procedure's first two columns are read as a folder and a file name. The
                     // file is copied only when Iscopy is "1".
-                    dt1 = SharpGsDemo.DB.GetData("RXP_BackupDatabase_Mannual", GARLADORRx_Connection);
+                    DataTable dt1 = SharpGsDemo.DB.GetData("RXP_BackupDatabase_Mannual", GARLADORRx_Connection);
                     if (dt1.Rows.Count > 0)
                     {
                         if (dt1.Rows[0]["Iscopy"].ToString() == "1")
@@ -612,7 +611,7 @@ namespace AdvancedRxCloudBackupApp
                         // Success is logged only when every upload of this folder succeeded.
                         Boolean Uploaded = true;
                         DateTime ScanRxBackupWriteTime = System.IO.File.GetLastWriteTime(ScanRxImageFolder);
-                        DirectoryInfo d = new DirectoryInfo(@dtFolder.Rows[0]["ScanRxPath"].ToString().Trim());
+                        DirectoryInfo d = new DirectoryInfo(dtFolder.Rows[0]["ScanRxPath"].ToString().Trim());
                         // The cutoff is the calendar date of the daily copy folder's own last
                         // write time, so only source images written on or after that date are
                         // copied and uploaded.
@@ -644,7 +643,7 @@ namespace AdvancedRxCloudBackupApp
                     {
                         Boolean Uploaded = true;
                         DateTime EsignImageBackupWriteTime = System.IO.File.GetLastWriteTime(EsignImageFolder);
-                        DirectoryInfo d = new DirectoryInfo(@dtFolder.Rows[0]["EsignImagePath"].ToString().Trim());
+                        DirectoryInfo d = new DirectoryInfo(dtFolder.Rows[0]["EsignImagePath"].ToString().Trim());
                         var ScheduledFiles = d.GetFiles().Where(file => file.LastWriteTime.Date >= EsignImageBackupWriteTime.Date);
                         foreach (var file in ScheduledFiles)
                         {
@@ -808,7 +807,7 @@ namespace AdvancedRxCloudBackupApp
                                 if (Directory.Exists(FolderPath))
                                 {
                                     Console.WriteLine("----------------Checking Directory---------------: " + FtpPath);
-                                    foreach (String file in Directory.GetFiles(@FolderPath + "\\DBBackup"))
+                                    foreach (String file in Directory.GetFiles(FolderPath + "\\DBBackup"))
                                     {
                                         try
                                         {

@@ -10,8 +10,8 @@ namespace SharpGsDemo
         /// </summary>
         public static void WriteError(String Source, String Module, String Message, String Detail, String PharmacyName)
         {
-            String File = @"C:\AdvancedRx" + "\\" + "ErrorLog.txt";
-            System.IO.File.AppendAllText(File, DateTime.Now + " | " + Source + " | " + Module + " | " + Message + " | " + Detail + " | " + PharmacyName + Environment.NewLine);
+            String LogFile = @"C:\AdvancedRx\ErrorLog.txt";
+            File.AppendAllText(LogFile, DateTime.Now + " | " + Source + " | " + Module + " | " + Message + " | " + Detail + " | " + PharmacyName + Environment.NewLine);
         }
     }
 }
